@@ -6,7 +6,6 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
     using System.Xml.Serialization;
     using System.Security.Permissions;
     using Microsoft.SharePoint;
-    using Microsoft.SharePoint.Administration;
 
 
     internal static class Utilities

@@ -1,11 +1,9 @@
 using System;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Security;
 
 using BraleTo.SharePoint.Diagnostics;
 
-using CcLicenseManager.Helpers;
 using CcLicenseManager;
 using System.Globalization;
 
