@@ -46,6 +46,23 @@ namespace MeetingPlanner.Tests
         }
 
         [Fact]
+        public void FormsAreBuiltOnlyOnceTheSiteFeatureIsActive()
+        {
+            using (ExampleHost site = new ExampleHost())
+            {
+                Browser page = new Browser(site, "behind.aspx");
+                page.Get();
+                Assert.Contains("The Meeting Planner feature is not activated on this site.", page.Html);
+                Assert.DoesNotContain("SourceZone", page.Html);
+
+                new Browser(site, "behind.aspx?feature=on").Get();
+                page.Get();
+                Assert.DoesNotContain("not activated", page.Html);
+                Assert.Contains("name=\"MeetingPlanner$SourceZone\"", page.Html);
+            }
+        }
+
+        [Fact]
         public void LocalZoneIsPickedFromEveryRegionAndStoredForThePart()
         {
             Browser page = new Browser(_Host, Behind + "job3");
@@ -159,30 +176,6 @@ namespace MeetingPlanner.Tests
         private static void Add(Browser page, string part, string zone)
         {
             page.Post(part + "$DestZone", zone, part + "$AddLocationButton", "Add");
-        }
-    }
-
-    public class FeatureGateTests : IClassFixture<ExampleHost>
-    {
-        private readonly ExampleHost _Host;
-
-        public FeatureGateTests(ExampleHost host)
-        {
-            _Host = host;
-        }
-
-        [Fact]
-        public void FormsAreBuiltOnlyOnceTheSiteFeatureIsActive()
-        {
-            Browser page = new Browser(_Host, "behind.aspx");
-            page.Get();
-            Assert.Contains("The Meeting Planner feature is not activated on this site.", page.Html);
-            Assert.DoesNotContain("SourceZone", page.Html);
-
-            new Browser(_Host, "behind.aspx?feature=on").Get();
-            page.Get();
-            Assert.DoesNotContain("not activated", page.Html);
-            Assert.Contains("name=\"MeetingPlanner$SourceZone\"", page.Html);
         }
     }
 }
