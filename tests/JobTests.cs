@@ -14,6 +14,7 @@ namespace MeetingPlanner.Tests
     public class JobTests : IClassFixture<ExampleHost>
     {
         private const string Behind = "behind.aspx?feature=on&part=";
+        private static readonly string[] LondonAndTokyoFromNewYork = { "Europe/London|12/14/2026 14:00:00|Delete", "Asia/Tokyo|12/14/2026 23:00:00|Delete" };
         private readonly ExampleHost _Host;
 
         public JobTests(ExampleHost host)
@@ -82,14 +83,10 @@ namespace MeetingPlanner.Tests
         [Fact]
         public void AddedZonesShowTheirLocalTimeAndAreStoredForEveryone()
         {
-            Browser page = new Browser(_Host, Behind + "job4");
-            page.Get();
-            SetLocal(page, "job4", "America/New_York", "2026-12-14");
-            Add(page, "job4", "Europe/London");
-            Add(page, "job4", "Asia/Tokyo");
+            Browser page = AddLondonAndTokyoToNewYork("job4");
             Add(page, "job4", "Europe/London");
             Add(page, "job4", string.Empty);
-            Assert.Equal(new[] { "Europe/London|12/14/2026 14:00:00|Delete", "Asia/Tokyo|12/14/2026 23:00:00|Delete" }, page.GridRows);
+            Assert.Equal(LondonAndTokyoFromNewYork, page.GridRows);
             Assert.Equal("Europe/London;Asia/Tokyo", _Host.Probe("bag=UserDestinationZones_job4"));
 
             SetLocal(page, "job4", "America/New_York", "2026-07-01");
@@ -100,12 +97,8 @@ namespace MeetingPlanner.Tests
         [Fact]
         public void UserSpecificZonesStayInTheViewStateOfThatUsersPage()
         {
-            Browser page = new Browser(_Host, Behind + "job4u&userSpecific=true");
-            page.Get();
-            SetLocal(page, "job4u", "America/New_York", "2026-12-14");
-            Add(page, "job4u", "Europe/London");
-            Add(page, "job4u", "Asia/Tokyo");
-            Assert.Equal(new[] { "Europe/London|12/14/2026 14:00:00|Delete", "Asia/Tokyo|12/14/2026 23:00:00|Delete" }, page.GridRows);
+            Browser page = AddLondonAndTokyoToNewYork("job4u", "&userSpecific=true");
+            Assert.Equal(LondonAndTokyoFromNewYork, page.GridRows);
             Assert.Equal(string.Empty, _Host.Probe("bag=UserDestinationZones_job4u"));
             page.Get();
             Assert.Empty(page.GridRows);
@@ -166,6 +159,16 @@ namespace MeetingPlanner.Tests
             page.Post("job7b$UpdateButton", "Set");
             Assert.Contains("<span style='color:red;'>An unexpected error occurred.", page.Html);
             Assert.Contains("System.InvalidProgramException: The page has no header", _Host.Errors);
+        }
+
+        private Browser AddLondonAndTokyoToNewYork(string part, string settings = "")
+        {
+            Browser page = new Browser(_Host, Behind + part + settings);
+            page.Get();
+            SetLocal(page, part, "America/New_York", "2026-12-14");
+            Add(page, part, "Europe/London");
+            Add(page, part, "Asia/Tokyo");
+            return page;
         }
 
         private static void SetLocal(Browser page, string part, string zone, string date)
