@@ -275,7 +275,6 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
                 if (_DestinationZoneGridView != null)
                 {
                     _DestinationZoneGridView.DataSource = TimeZoneConversions;
-                    _DestinationZoneGridView.RowDataBound += new GridViewRowEventHandler(_DestinationZoneGridView_RowDataBound);
                     _DestinationZoneGridView.DataBind();
                 }
             }
@@ -415,6 +414,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
             CommandField deleteCommand = new CommandField { ShowDeleteButton = true };
             deleteCommand.DeleteText = Utilities.GetLocalizedString("WebPart_CommandText_Delete");
             _DestinationZoneGridView.RowDeleting += new GridViewDeleteEventHandler(DestinationZoneGridView_RowDeleting);
+            _DestinationZoneGridView.RowDataBound += new GridViewRowEventHandler(_DestinationZoneGridView_RowDataBound);
             _DestinationZoneGridView.Columns.Add(destZone);
             _DestinationZoneGridView.Columns.Add(localTime);
             _DestinationZoneGridView.Columns.Add(deleteCommand);
@@ -635,33 +635,24 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
 
                 try
                 {
-                    if (!_isUserSpecificDestZones)
-                    {
-                        string siteUrl = SPContext.Current.Site.Url;
-                        Guid webId = SPContext.Current.Web.ID;
-                        string userDestinationZonesParsed = ParseUserDestinations();
-                        string key = Constants.PropertyBagUserDestinationZones + PROPERTYBAG_ID_SEPERATOR + this.ID;
+                    string siteUrl = SPContext.Current.Site.Url;
+                    Guid webId = SPContext.Current.Web.ID;
+                    string userDestinationZonesParsed = ParseUserDestinations();
+                    string key = Constants.PropertyBagUserDestinationZones + PROPERTYBAG_ID_SEPERATOR + this.ID + (_isUserSpecificDestZones ? PROPERTYBAG_ID_SEPERATOR + SPContext.Current.Web.CurrentUser.LoginName : string.Empty);
 
-                        using (SPWeb web = siteCollection.OpenWeb(webId))
-                        {
-                            web.AllowUnsafeUpdates = true;
-                            if (web.Properties.ContainsKey(key))
-                            {
-                                web.Properties[key] = userDestinationZonesParsed;
-                            }
-                            else
-                            {
-                                web.Properties.Add(key, userDestinationZonesParsed);
-                            }
-                            web.Properties.Update();
-                            web.Update();
-                        }
-                    }
-                    else
+                    using (SPWeb web = siteCollection.OpenWeb(webId))
                     {
-                        //set viewstate value from each user
-                        string userDestinationZonesParsed = ParseUserDestinations();
-                        ViewState["MP_UserDestinationZones"] = userDestinationZonesParsed;
+                        web.AllowUnsafeUpdates = true;
+                        if (web.Properties.ContainsKey(key))
+                        {
+                            web.Properties[key] = userDestinationZonesParsed;
+                        }
+                        else
+                        {
+                            web.Properties.Add(key, userDestinationZonesParsed);
+                        }
+                        web.Properties.Update();
+                        web.Update();
                     }
 
                 }
@@ -732,44 +723,28 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
             }
             
 
-            if (!_isUserSpecificDestZones)
-            {
-                //compute the custom user value and append to default if any
-                using (SPSite siteCollection = new SPSite(siteUrl))
-                {                    
-                    using (SPWeb web = siteCollection.OpenWeb(webId))
-                    {
-                        string key = Constants.PropertyBagUserDestinationZones + PROPERTYBAG_ID_SEPERATOR + this.ID;
-                        string value = string.Empty;
-                        if (web.Properties.ContainsKey(key))
-                        {
-                            value = web.Properties[key];                            
-                        }
-
-                        if (!string.IsNullOrEmpty(value))
-                        {
-                            if (!string.IsNullOrEmpty(_defaultDestinationZones))
-                            {
-                                userDestinationBuilder.Append(DESTZONE_SEPERATOR);
-                            }
-                            userDestinationBuilder.Append(value);
-                        }
-                        _userDestinationZones = userDestinationBuilder.ToString();
-                    }
-                }
-            }
-            else
-            {
-                if (ViewState["MP_UserDestinationZones"] != null)
+            //compute the custom user value and append to default if any
+            using (SPSite siteCollection = new SPSite(siteUrl))
+            {                    
+                using (SPWeb web = siteCollection.OpenWeb(webId))
                 {
-                    string userDestZones = ViewState["MP_UserDestinationZones"].ToString();
-                    if (!string.IsNullOrEmpty(userDestZones))
+                    string key = Constants.PropertyBagUserDestinationZones + PROPERTYBAG_ID_SEPERATOR + this.ID + (_isUserSpecificDestZones ? PROPERTYBAG_ID_SEPERATOR + SPContext.Current.Web.CurrentUser.LoginName : string.Empty);
+                    string value = string.Empty;
+                    if (web.Properties.ContainsKey(key))
                     {
-                        userDestinationBuilder.Append(DESTZONE_SEPERATOR).Append(userDestZones);
+                        value = web.Properties[key];                            
                     }
-                }
-                _userDestinationZones = userDestinationBuilder.ToString().TrimStart(DESTZONE_SEPERATOR.ToCharArray());
 
+                    if (!string.IsNullOrEmpty(value))
+                    {
+                        if (!string.IsNullOrEmpty(_defaultDestinationZones))
+                        {
+                            userDestinationBuilder.Append(DESTZONE_SEPERATOR);
+                        }
+                        userDestinationBuilder.Append(value);
+                    }
+                    _userDestinationZones = userDestinationBuilder.ToString();
+                }
             }
         }
         #endregion

@@ -108,7 +108,7 @@ namespace Microsoft.SharePoint
 
         public SPUser SystemAccount
         {
-            get { return new SPUser(); }
+            get { return new SPUser("SHAREPOINT\\system"); }
         }
 
         public bool CatchAccessDeniedException { get; set; }
@@ -150,6 +150,14 @@ namespace Microsoft.SharePoint
         }
 
         public SPPropertyBag Properties { get; private set; }
+
+        /// <summary>
+        /// The user that the request is signed in as; the host's sign-in isn't rebuilt, so it is HttpContext.User.
+        /// </summary>
+        public SPUser CurrentUser
+        {
+            get { return new SPUser(HttpContext.Current.User.Identity.Name); }
+        }
 
         public bool AllowUnsafeUpdates { get; set; }
 
@@ -243,6 +251,13 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
+        internal SPUser(string loginName)
+        {
+            LoginName = loginName;
+        }
+
+        public string LoginName { get; private set; }
+
         public SPUserToken UserToken
         {
             get { return new SPUserToken(); }

@@ -95,13 +95,16 @@ namespace MeetingPlanner.Tests
         }
 
         [Fact]
-        public void UserSpecificZonesStayInTheViewStateOfThatUsersPage()
+        public void UserSpecificZonesAreStoredForThatUserAlone()
         {
-            Browser page = AddLondonAndTokyoToNewYork("job4u", "&userSpecific=true");
+            Browser page = AddLondonAndTokyoToNewYork("job4u", "&userSpecific=true&user=ann");
             Assert.Equal(LondonAndTokyoFromNewYork, page.GridRows);
             Assert.Equal(string.Empty, _Host.Probe("bag=UserDestinationZones_job4u"));
             page.Get();
-            Assert.Empty(page.GridRows);
+            Assert.Equal(new[] { "Europe/London", "Asia/Tokyo" }, page.GridRows.Select(row => row.Split('|')[0]));
+            Browser otherUser = new Browser(_Host, Behind + "job4u&userSpecific=true&user=bob");
+            otherUser.Get();
+            Assert.Empty(otherUser.GridRows);
         }
 
         [Fact]

@@ -2,10 +2,14 @@
 <%@ Register TagPrefix="wp" Namespace="System.Web.UI.WebControls.WebParts" Assembly="MeetingPlanner.Stubs" %>
 <%@ Register TagPrefix="test" Namespace="MeetingPlanner.Tests" Assembly="MeetingPlanner.Tests" %>
 <script runat="server">
-    // What SharePoint does for this page, as the query asks: it activates the site feature, sets the part's ID and
-    // properties, switches to edit mode, drops the page's header, and adds a part from its gallery.
+    // What SharePoint does for this page, as the query asks: it signs the user in, activates the site feature, sets the
+    // part's ID and properties, switches to edit mode, drops the page's header, and adds a part from its gallery.
     protected override void OnPreInit(EventArgs e)
     {
+        if (Request["user"] != null)
+        {
+            Context.User = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(Request["user"]), new string[0]);
+        }
         if (Request["feature"] == "on")
         {
             Microsoft.SharePoint.SPContext.Current.Site.Features.Add(new Guid("BB835145-C38B-4D3E-85BD-CB40C4186F1F"));
