@@ -598,7 +598,6 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
             {
                 try
                 {
-                    string siteUrl = SPContext.Current.Site.Url;
                     Guid webId = SPContext.Current.Web.ID;
                     string key = Constants.PropertyBagUserSourceZone + PROPERTYBAG_ID_SEPERATOR + this.ID;
 
@@ -635,7 +634,6 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
 
                 try
                 {
-                    string siteUrl = SPContext.Current.Site.Url;
                     Guid webId = SPContext.Current.Web.ID;
                     string userDestinationZonesParsed = ParseUserDestinations();
                     string key = Constants.PropertyBagUserDestinationZones + PROPERTYBAG_ID_SEPERATOR + this.ID + (_isUserSpecificDestZones ? PROPERTYBAG_ID_SEPERATOR + SPContext.Current.Web.CurrentUser.LoginName : string.Empty);

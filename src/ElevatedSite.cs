@@ -26,8 +26,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
             site.CatchAccessDeniedException = false;
             try
             {
-                SPUserToken systemToken = site.SystemAccount.UserToken;
-                return systemToken;
+                return site.SystemAccount.UserToken;
             }
             catch (UnauthorizedAccessException)
             {

@@ -35,10 +35,8 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
 			selectOption.Attributes["value"] = "";
 			ddl.Controls.Add(selectOption);
 			string[] zoneNames = PublicDomain.ZoneInfo.Database.GetZoneNames();
-			foreach (string regionx in _Regions)
+			foreach (string region in _Regions)
 			{
-				string region = regionx;
-
 				HtmlGenericControl optGroup = new HtmlGenericControl("optgroup");
 				optGroup.Attributes.Add("label", region);
 				ddl.Controls.Add(optGroup);
@@ -80,8 +78,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
 			Zone sourceZone = Database.GetZone(sourceZoneName);
 			Zone destinationZone = Database.GetZone(destZoneName);
 			DateTime utc = sourceZone.ConvertToUtc(sourceDateTime);
-			DateTime destZoneTime = destinationZone.ConvertToLocal(utc);
-			return destZoneTime;
+			return destinationZone.ConvertToLocal(utc);
 		}
 
 	}
