@@ -189,7 +189,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
 
                     if (!string.IsNullOrEmpty(_userDestinationZones))
                     {
-                        SelectedDestinationZones = new List<string>(_userDestinationZones.Split(';'));
+                        SelectedDestinationZones = new List<string>(_userDestinationZones.Split(DESTZONE_SEPERATOR.ToCharArray()));
                     }
                 }
             }
@@ -304,7 +304,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
                     ReadUserDestinationZones();
                     if (!string.IsNullOrEmpty(_userDestinationZones))
                     {
-                        SelectedDestinationZones = new List<string>(_userDestinationZones.Split(';'));
+                        SelectedDestinationZones = new List<string>(_userDestinationZones.Split(DESTZONE_SEPERATOR.ToCharArray()));
                     }
                     else
                     {
@@ -525,7 +525,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
                 updatedDestinationZones.Add(destZone);
                 SelectedDestinationZones = updatedDestinationZones;
 
-                _userDestinationZones = string.Join(DESTZONE_SEPERATOR.ToString(), updatedDestinationZones.ToArray());
+                _userDestinationZones = string.Join(DESTZONE_SEPERATOR, updatedDestinationZones.ToArray());
 
                 StoreUserDestinationZones();
 
@@ -545,7 +545,7 @@ namespace BraleTo.SharePoint.WebParts.MeetingPlanner
                 updatedDestinationZones.RemoveAt(e.RowIndex);
                 SelectedDestinationZones = updatedDestinationZones;
                 
-                _userDestinationZones = string.Join(DESTZONE_SEPERATOR.ToString(), updatedDestinationZones.ToArray());
+                _userDestinationZones = string.Join(DESTZONE_SEPERATOR, updatedDestinationZones.ToArray());
 
                 DataBind();
 
